@@ -511,13 +511,13 @@ public class MainPage : ContentPage
         {
             // A blank entry falls back to the default colour; writing the parsed value back shows
             // the text in the same hex form.
-            _background = ChaosColors.FromHex(_backgroundHex.Text ?? "#0B0D17");
+            _background = ChaosColors.FromHex(string.IsNullOrWhiteSpace(_backgroundHex.Text) ? "#0B0D17" : _backgroundHex.Text);
             _backgroundHex.Text = ToHex(_background);
             ApplyFromControls();
         };
         _monoHex.Completed += (_, _) =>
         {
-            _mono = ChaosColors.FromHex(_monoHex.Text ?? "#C9D4FF");
+            _mono = ChaosColors.FromHex(string.IsNullOrWhiteSpace(_monoHex.Text) ? "#C9D4FF" : _monoHex.Text);
             _monoHex.Text = ToHex(_mono);
             ApplyFromControls();
         };
@@ -1116,6 +1116,7 @@ public class MainPage : ContentPage
 
     private static async Task<bool> SaveWithPickerAsync(byte[] png, string name)
     {
+#if WINDOWS
         var picker = new Windows.Storage.Pickers.FileSavePicker();
         var window = Microsoft.Maui.Controls.Application.Current?.Windows.FirstOrDefault()?.Handler?.PlatformView
             as Microsoft.UI.Xaml.Window;
@@ -1134,6 +1135,9 @@ public class MainPage : ContentPage
 
         await Windows.Storage.FileIO.WriteBytesAsync(file, png);
         return true;
+#else
+        return false;
+#endif
     }
 
     private static double BudgetToSlider(int budget)
