@@ -1,0 +1,6 @@
+namespace FractalDots;
+
+public class App : Application
+{
+    protected override Window CreateWindow(IActivationState? activationState) => new(new MainPage());
+}
