@@ -15,7 +15,8 @@ public static class ChaosColors
     public static uint FromHex(string text)
     {
         // Runs inside UI event handlers, so bad text must not throw.
-        var hex = (text ?? "").Trim().TrimStart('#');
+        var hex = (text ?? "").Trim();
+        if (hex.StartsWith('#')) hex = hex[1..];
         if (hex.Length != 6 || !uint.TryParse(hex, System.Globalization.NumberStyles.AllowHexSpecifier,
                 null, out uint rgb))
             return Opaque;

@@ -147,7 +147,7 @@ public class EngineTests
         Assert.Equal(0xFF170D0Bu, ChaosColors.FromHex("#0B0D17"));
         Assert.Equal(ChaosColors.FromHex("#C9D4FF"), ChaosColors.FromHex("  c9d4ff "));
         Assert.Equal(((byte)0xC9, (byte)0xD4, (byte)0xFF), ChaosColors.Unpack(ChaosColors.FromHex("#C9D4FF")));
-        foreach (var bad in new[] { "", "   ", "#12345", "#1234567", "#GG0000", "0x1234" })
+        foreach (var bad in new[] { "", "   ", "#12345", "#1234567", "#GG0000", "##112233" })
             Assert.Equal(0xFF000000u, ChaosColors.FromHex(bad));
     }
 
