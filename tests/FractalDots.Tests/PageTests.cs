@@ -69,6 +69,13 @@ public sealed class PageTests : IDisposable
 
     private SKBitmap Screen() => SKBitmap.Decode(_platform.ScreenPng());
 
+    /// <summary>The screen's top-left pixel, which no picture reaches.</summary>
+    private SKColor Background()
+    {
+        using var screen = Screen();
+        return screen.GetPixel(0, 0);
+    }
+
     private static SKColor Sk(uint color)
     {
         var (r, g, b) = ChaosColors.Unpack(color);
@@ -78,29 +85,26 @@ public sealed class PageTests : IDisposable
     private static uint[] Vertex(int count) => ChaosColors.ForVertices(count, ColorMode.ByVertex, 0, 0);
 
     /// <summary>Screen pixels of the given colours, in the area or the whole screen.</summary>
-    private int Count(uint[] colors, SKRectI? area = null)
+    private List<(int X, SKColor Color)> Pixels(uint[] colors, SKRectI? area = null)
     {
         var wanted = colors.Select(Sk).ToHashSet();
         var box = area ?? new SKRectI(0, 0, W, H);
         using var screen = Screen();
-        int n = 0;
+        var found = new List<(int, SKColor)>();
         for (int y = box.Top; y < box.Bottom; y++)
             for (int x = box.Left; x < box.Right; x++)
-                if (wanted.Contains(screen.GetPixel(x, y))) n++;
-        return n;
+            {
+                var color = screen.GetPixel(x, y);
+                if (wanted.Contains(color)) found.Add((x, color));
+            }
+        return found;
     }
 
-    private bool ShowsEach(uint[] colors) => colors.All(c => Count([c]) > 0);
+    private int Count(uint[] colors, SKRectI? area = null) => Pixels(colors, area).Count;
 
-    private int LeftMostPoint()
-    {
-        using var screen = Screen();
-        var wanted = Vertex(3).Select(Sk).ToHashSet();
-        for (int x = 0; x < W; x++)
-            for (int y = 0; y < H; y++)
-                if (wanted.Contains(screen.GetPixel(x, y))) return x;
-        return -1;
-    }
+    private bool ShowsEach(uint[] colors) => Pixels(colors).Select(p => p.Color).Distinct().Count() == colors.Length;
+
+    private int LeftMostPoint() => Pixels(Vertex(3)).Select(p => p.X).DefaultIfEmpty(-1).Min();
 
     [Fact]
     public void Start_plays_the_first_preset_to_its_budget()
@@ -108,7 +112,7 @@ public sealed class PageTests : IDisposable
         Assert.Equal("Sierpinski triangle", Picker("Preset").SelectedItem);
         PlayToEnd(fast: false);
         Assert.True(ShowsEach(Vertex(3)));
-        Assert.Equal(Sk(ChaosColors.FromHex("#0B0D17")), Screen().GetPixel(0, 0));
+        Assert.Equal(Sk(ChaosColors.FromHex("#0B0D17")), Background());
     }
 
     [Fact]
@@ -230,11 +234,11 @@ public sealed class PageTests : IDisposable
         _platform.Tap(Find<BoxView>(b => b.Color.ToHex() == "#1A1030"));
         Assert.Equal("#1A1030", background.Text);
         PlayToEnd();
-        Assert.Equal(Sk(ChaosColors.FromHex("#1A1030")), Screen().GetPixel(0, 0));
+        Assert.Equal(Sk(ChaosColors.FromHex("#1A1030")), Background());
         Complete(background, "  ");
         Assert.Equal("#0B0D17", background.Text);
         PlayToEnd();
-        Assert.Equal(Sk(ChaosColors.FromHex("#0B0D17")), Screen().GetPixel(0, 0));
+        Assert.Equal(Sk(ChaosColors.FromHex("#0B0D17")), Background());
     }
 
     [Fact]
@@ -331,6 +335,6 @@ public sealed class PageTests : IDisposable
         Assert.Equal(("#0B0D17", "#C9D4FF"), (Entry("#0B0D17").Text, Entry("#C9D4FF").Text));
         PlayToEnd(fast: false);
         Assert.True(ShowsEach(Vertex(3)));
-        Assert.Equal(Sk(ChaosColors.FromHex("#0B0D17")), Screen().GetPixel(0, 0));
+        Assert.Equal(Sk(ChaosColors.FromHex("#0B0D17")), Background());
     }
 }
