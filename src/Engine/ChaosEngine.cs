@@ -146,7 +146,7 @@ public sealed class ChaosEngine
         {
             // Non-finite zoom falls back to 1 before clamping; e.g. 20 becomes 8, 0.1 becomes
             // 0.25.
-            zoom = Math.Clamp(double.IsFinite(zoom) ? zoom : 1.0, 0.25, 8.0);
+            zoom = Math.Clamp(double.IsFinite(zoom) ? zoom : 1.0, ViewMath.MinZoom, ViewMath.MaxZoom);
             if (!double.IsFinite(panX)) panX = 0;
             if (!double.IsFinite(panY)) panY = 0;
             // Same tolerances as ViewMatches, so a no-op view change never forces a full restamp.
@@ -195,12 +195,12 @@ public sealed class ChaosEngine
 
             // Captured once per call. Nothing between the two reads touches the
             // view or the counters, so both describe the same bitmap state.
-            int drawnBefore = _plotted;
+            int plottedBefore = _plotted;
             // Incremental stamping is valid only when every plotted point is shown and drawn under
             // the current view; otherwise stamping new points would mix two views or reveal hidden
             // ones.
-            bool incremental = _visible == drawnBefore
-                && _drawn == drawnBefore
+            bool incremental = _visible == plottedBefore
+                && _drawn == plottedBefore
                 && ViewMatches();
 
             int plotted = 0;

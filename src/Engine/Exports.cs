@@ -1,5 +1,3 @@
-using FractalDots.Engine;
-
 namespace FractalDots.Engine;
 
 public sealed class ChaosConfig

@@ -50,9 +50,9 @@ public static class PolygonLayout
         }
 
         // Logical coordinates are device units measured from the box's top-left corner.
-        double span = Math.Max(1, width - 1);
+        double spanX = Math.Max(1, width - 1);
         double spanY = Math.Max(1, height - 1);
-        double usableW = Math.Max(1.0, span * (1.0 - (2.0 * padding)));
+        double usableW = Math.Max(1.0, spanX * (1.0 - (2.0 * padding)));
         double usableH = Math.Max(1.0, spanY * (1.0 - (2.0 * padding)));
 
         // Fit the polygon's own bounding box inside the padded area, scaling uniformly
@@ -65,17 +65,12 @@ public static class PolygonLayout
         double drawnH = bh * scale;
         // Centres the drawn box in the span; minX·scale shifts because the unit polygon's box is
         // not centred on its origin for odd counts.
-        double ox = ((span - drawnW) / 2.0) - (minX * scale);
+        double ox = ((spanX - drawnW) / 2.0) - (minX * scale);
         double oy = ((spanY - drawnH) / 2.0) - (minY * scale);
 
         var outline = new Vec2[corners];
         for (int i = 0; i < corners; i++)
             outline[i] = new Vec2((vertices[i].X * scale) + ox, (vertices[i].Y * scale) + oy);
-
-        // The unit circle's origin maps to (ox, oy), so that is the polygon's centre; Radius is
-        // the scale, i.e. the circumradius in device units.
-        double centerX = ox;
-        double centerY = oy;
 
         // Attractors are the corners, interleaved with the edge midpoints when
         // requested, then the centre if requested. The first boundaryCount indices
@@ -93,7 +88,9 @@ public static class PolygonLayout
                 attractors[(i * 2) + 1] = new Vec2((a.X + b.X) / 2.0, (a.Y + b.Y) / 2.0);
             }
         }
-        var origin = new Vec2(centerX, centerY);
+        // The unit circle's origin maps to (ox, oy), so that is the polygon's centre; Radius is
+        // the scale, i.e. the circumradius in device units.
+        var origin = new Vec2(ox, oy);
         int? centerIndex = null;
         // The centre index is always boundaryCount, so VertexRules can tell it apart from boundary
         // attractors.

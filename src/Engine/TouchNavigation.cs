@@ -85,6 +85,6 @@ public sealed class TouchNavigation
     {
         double dx = a.X - b.X;
         double dy = a.Y - b.Y;
-        return Math.Sqrt(((dx * dx) + (dy * dy)));
+        return Math.Sqrt((dx * dx) + (dy * dy));
     }
 }
