@@ -254,9 +254,9 @@ public class MainPage : ContentPage
 
         // Phones and tablets: the settings sit in a sheet above the transport bar.
 
-        var panel2 = new VerticalStackLayout { Padding = new Thickness(16, 8, 16, 12), Spacing = 10 };
-        panel2.Children.Add(settings);
-        var sheetScroll = new ScrollView { Content = panel2 };
+        var sheetPanel = new VerticalStackLayout { Padding = new Thickness(16, 8, 16, 12), Spacing = 10 };
+        sheetPanel.Children.Add(settings);
+        var sheetScroll = new ScrollView { Content = sheetPanel };
 
         _sheet = new Border
         {
@@ -269,7 +269,7 @@ public class MainPage : ContentPage
             Padding = new Thickness(0, 8, 0, 0)
         };
 
-        Grid root2 = new()
+        Grid phoneRoot = new()
         {
             RowDefinitions =
             {
@@ -279,12 +279,12 @@ public class MainPage : ContentPage
                 new RowDefinition(GridLength.Auto)
             }
         };
-        root2.Add(_canvas, 0, 0);
-        root2.Add(BuildScrubber(), 0, 1);
-        root2.Add(_sheet, 0, 2);
-        root2.Add(transport, 0, 3);
+        phoneRoot.Add(_canvas, 0, 0);
+        phoneRoot.Add(BuildScrubber(), 0, 1);
+        phoneRoot.Add(_sheet, 0, 2);
+        phoneRoot.Add(transport, 0, 3);
 
-        Content = root2;
+        Content = phoneRoot;
     }
 
     private View BuildScrubber()
@@ -305,7 +305,7 @@ public class MainPage : ContentPage
         var playBtn = IconButton("Play", PlayIcon());
         var pauseBtn = IconButton("Pause", PauseIcon());
         var restartBtn = IconButton("Restart", RestartIcon());
-        var fullscreenBtn = IconButton("Resize", ResizeIcon());
+        var resizeBtn = IconButton("Resize", ResizeIcon());
         Tap(playBtn, () => { Volatile.Write(ref _showGoal, -1); Volatile.Write(ref _playing, 1); });
         Tap(pauseBtn, () => Volatile.Write(ref _playing, 0));
         Tap(restartBtn, () =>
@@ -316,7 +316,7 @@ public class MainPage : ContentPage
             UpdateCount();
             _canvas.InvalidateSurface();
         });
-        Tap(fullscreenBtn, FitToScreen);
+        Tap(resizeBtn, FitToScreen);
 
         var grid = new Grid { ColumnSpacing = 6 };
         int cols = includeSettings ? 5 : 4;
@@ -324,7 +324,7 @@ public class MainPage : ContentPage
         grid.Add(playBtn, 0, 0);
         grid.Add(pauseBtn, 1, 0);
         grid.Add(restartBtn, 2, 0);
-        grid.Add(fullscreenBtn, 3, 0);
+        grid.Add(resizeBtn, 3, 0);
 
         if (includeSettings)
         {
@@ -1043,14 +1043,14 @@ public class MainPage : ContentPage
         t = Math.Clamp(t, 0, 1);
         // The zoom is log-spaced: t = 0 gives 0.25, t = 0.5 gives 1.41, t = 1 gives 8.
         // ZoomToSlider is the inverse; a zoom of 1 maps to t = 0.4.
-        return Math.Exp(Math.Log(0.25) + t * (Math.Log(8) - Math.Log(0.25)));
+        return Math.Exp(Math.Log(ViewMath.MinZoom) + t * (Math.Log(ViewMath.MaxZoom) - Math.Log(ViewMath.MinZoom)));
     }
 
     private static double ZoomToSlider(double zoom)
     {
-        zoom = Math.Clamp(zoom, 0.25, 8);
-        return (Math.Log(zoom) - Math.Log(0.25)) /
-               (Math.Log(8) - Math.Log(0.25));
+        zoom = Math.Clamp(zoom, ViewMath.MinZoom, ViewMath.MaxZoom);
+        return (Math.Log(zoom) - Math.Log(ViewMath.MinZoom)) /
+               (Math.Log(ViewMath.MaxZoom) - Math.Log(ViewMath.MinZoom));
     }
 
     private async Task SaveAsync()
@@ -1068,8 +1068,7 @@ public class MainPage : ContentPage
         // behind an in-flight paint -- holding _viewGate across that wait would
         // stall touch dispatch on the main thread.
         double rasterZoom = 1, rasterPanX = 0, rasterPanY = 0;
-        double zoom, panX, panY;
-        GetView(out zoom, out panX, out panY);
+        GetView(out double zoom, out double panX, out double panY);
 
         lock (_engine.Gate)
         {
@@ -1336,7 +1335,7 @@ public class MainPage : ContentPage
         FontSize = 15,
         Padding = new Thickness(12, 10),
         MinimumHeightRequest = 48,
-        BackgroundColor = Microsoft.Maui.Graphics.Color.FromArgb("#1C2438"),
+        BackgroundColor = ButtonFace,
         TextColor = Microsoft.Maui.Graphics.Color.FromArgb("#E7ECF5"),
         CornerRadius = 10
     };
